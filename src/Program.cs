@@ -92,10 +92,8 @@ namespace SctMcpServer
             }
 
             object id = msg.ContainsKey("id") ? msg["id"] : null;
-            // The cast throws if "method" is present but not a string. This happens outside the
-            // handler try block, so the exception reaches Main, which logs FATAL and ends the
-            // server.
-            string method = msg.ContainsKey("method") ? (string)msg["method"] : "";
+            // A "method" that is not a string reads as null and is answered as an unknown method.
+            string method = msg.ContainsKey("method") ? msg["method"] as string : "";
             Log("<- " + method + (id != null ? " (id " + id + ")" : " (notification)"));
 
             // A JSON null id is treated the same as an absent id, so such a request gets no reply.
@@ -295,7 +293,7 @@ namespace SctMcpServer
             EnsureEnv(psi, "APPDATA", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             EnsureEnv(psi, "LOCALAPPDATA", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             EnsureEnv(psi, "ProgramData", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-            string driveRoot = Path.GetPathRoot(sysRoot);
+            string driveRoot = sysRoot.Length == 0 ? "" : Path.GetPathRoot(sysRoot);
             EnsureEnv(psi, "CommonProgramFiles", Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles));
             EnsureEnv(psi, "CommonProgramFiles(x86)", Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86));
             // These two paths are built from the system drive root because SpecialFolder has no
