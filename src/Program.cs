@@ -79,9 +79,10 @@ namespace SctMcpServer
             try
             {
                 // The cast throws InvalidCastException when the line is valid JSON but not an
-                // object (for example an array or a bare number); the catch treats that the same
-                // as unparsable input.
-                msg = (Dictionary<string, object>)Json.DeserializeObject(line);
+                // object (for example an array or a bare number), and a JSON null throws the same
+                // way; the catch treats that the same as unparsable input.
+                msg = (Dictionary<string, object>)Json.DeserializeObject(line)
+                    ?? throw new InvalidCastException("JSON null is not an object");
             }
             catch (Exception ex)
             {
